@@ -33,7 +33,11 @@ public class Release {
     public ReleaseFile[] files;
 }
 public static class UpdateCore {
-    public const string Origin = "https://evrato.example/actualizaciones/";
+    /// <summary>
+    /// The release server; the appSettings entry Origin in the launcher's .exe.config points it
+    /// at another one.
+    /// </summary>
+    public static string Origin = System.Configuration.ConfigurationManager.AppSettings["Origin"] ?? "https://evrato.example/actualizaciones/";
     public static string PublicKey;
     public static Action<string> TestBeforeCopy;
     public static Action BeforeInstall;
