@@ -18,11 +18,15 @@ public static class EffectsSettings {
         string path = Path.Combine(root, "Efectos.ini");
         if (!File.Exists(path)) return fallback;
         foreach (string line in File.ReadAllLines(path, Bytes)) {
-            string[] pair = line.Split(new[] { '=' }, 2);
             int value;
-            if (pair.Length == 2 && pair[0].Trim() == name) return int.TryParse(pair[1].Trim(), out value) && value >= min && value <= max ? value : fallback;
+            if (Holds(line, name)) return int.TryParse(line.Substring(line.IndexOf('=') + 1).Trim(), out value) && value >= min && value <= max ? value : fallback;
         }
         return fallback;
+    }
+    /// <summary>True when line is a name=value entry for name; Read and Prepare agree through it.</summary>
+    private static bool Holds(string line, string name) {
+        int equals = line.IndexOf('=');
+        return equals >= 0 && line.Substring(0, equals).Trim() == name;
     }
     /// <summary>
     /// Returns the new content of Efectos.ini with Tamano and Brillo set and every other line kept.
@@ -32,7 +36,7 @@ public static class EffectsSettings {
         var lines = new List<string>(File.Exists(path) ? File.ReadAllLines(path, Bytes) : new string[0]);
         var values = new Dictionary<string, int> { { "Tamano", scale }, { "Brillo", brightness } };
         foreach (var entry in values) {
-            int index = lines.FindIndex(l => l.Split('=')[0].Trim() == entry.Key && l.Contains("="));
+            int index = lines.FindIndex(l => Holds(l, entry.Key));
             if (index >= 0) lines[index] = entry.Key + "=" + entry.Value; else lines.Add(entry.Key + "=" + entry.Value);
         }
         return Bytes.GetBytes(string.Join("\r\n", lines) + "\r\n");
