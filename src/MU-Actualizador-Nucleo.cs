@@ -118,7 +118,7 @@ public static class UpdateCore {
         // first, so only files of equal size get hashed.
         var missing = release.files.Where(f => { string local = SafePath(root, f.path); return !File.Exists(local) || new FileInfo(local).Length != f.size || Hash(local) != f.sha256; }).ToList();
         if (missing.Count == 0) { progress("Cliente actualizado", 100); return 0; }
-        string stage = SafePath(root, ".stage-placeholder"); stage = Path.Combine(root, ".mu-actualizacion");
+        SafePath(root, ".stage-placeholder"); string stage = Path.Combine(root, ".mu-actualizacion");
         if (Directory.Exists(stage) && (File.GetAttributes(stage) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Carpeta de actualizacion enlazada.");
         // Each run stages into a new folder named by a GUID.
         stage = Path.Combine(stage, Guid.NewGuid().ToString("N")); Directory.CreateDirectory(stage);
@@ -154,9 +154,9 @@ public static class UpdateCore {
             // Undo runs newest first. Files that existed before are restored from backup unless
             // they are already identical, new files are deleted, and the original exception is
             // then rethrown.
-            foreach (Tuple<string,string,bool> i in installed.AsEnumerable().Reverse()) {
-                if (i.Item3) { if (!File.Exists(i.Item1) || Hash(i.Item1) != Hash(i.Item2)) File.Copy(i.Item2, i.Item1, true); }
-                else if (File.Exists(i.Item1)) File.Delete(i.Item1);
+            foreach (Tuple<string,string,bool> entry in installed.AsEnumerable().Reverse()) {
+                if (entry.Item3) { if (!File.Exists(entry.Item1) || Hash(entry.Item1) != Hash(entry.Item2)) File.Copy(entry.Item2, entry.Item1, true); }
+                else if (File.Exists(entry.Item1)) File.Delete(entry.Item1);
             }
             throw;
         }
