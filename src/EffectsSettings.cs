@@ -9,7 +9,7 @@ using System.IO;
 using System.Text;
 
 public static class EffectsSettings {
-    private static readonly Encoding Bytes = Encoding.GetEncoding(28591);
+    private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
     /// <summary>
     /// Returns the integer under name, or fallback when the file or the entry is missing, the value
     /// is no integer, or it lies outside min..max.
@@ -17,7 +17,7 @@ public static class EffectsSettings {
     public static int Read(string root, string name, int fallback, int min, int max) {
         string path = Path.Combine(root, "Efectos.ini");
         if (!File.Exists(path)) return fallback;
-        foreach (string line in File.ReadAllLines(path, Bytes)) {
+        foreach (string line in File.ReadAllLines(path, Latin1)) {
             int value;
             if (Holds(line, name)) return int.TryParse(line.Substring(line.IndexOf('=') + 1).Trim(), out value) && value >= min && value <= max ? value : fallback;
         }
@@ -33,12 +33,12 @@ public static class EffectsSettings {
     /// </summary>
     public static byte[] Prepare(string root, int scale, int brightness) {
         string path = Path.Combine(root, "Efectos.ini");
-        var lines = new List<string>(File.Exists(path) ? File.ReadAllLines(path, Bytes) : new string[0]);
+        var lines = new List<string>(File.Exists(path) ? File.ReadAllLines(path, Latin1) : new string[0]);
         var values = new Dictionary<string, int> { { "Tamano", scale }, { "Brillo", brightness } };
         foreach (var entry in values) {
             int index = lines.FindIndex(l => Holds(l, entry.Key));
             if (index >= 0) lines[index] = entry.Key + "=" + entry.Value; else lines.Add(entry.Key + "=" + entry.Value);
         }
-        return Bytes.GetBytes(string.Join("\r\n", lines) + "\r\n");
+        return Latin1.GetBytes(string.Join("\r\n", lines) + "\r\n");
     }
 }
